@@ -230,9 +230,9 @@ static class Setup
             return false;
         }
         string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        // Prefix match refuses any folder below Program Files. C:\ASDE is compared without its
-        // trailing backslash.
-        if (dir.StartsWith(pf, StringComparison.OrdinalIgnoreCase) || dir.TrimEnd('\\').Equals(@"C:\ASDE", StringComparison.OrdinalIgnoreCase))
+        // Prefix match refuses any folder below Program Files; an empty path (none known) refuses
+        // nothing. C:\ASDE is compared without its trailing backslash.
+        if ((pf.Length > 0 && dir.StartsWith(pf, StringComparison.OrdinalIgnoreCase)) || dir.TrimEnd('\\').Equals(@"C:\ASDE", StringComparison.OrdinalIgnoreCase))
         {
             Show("Do not install into Program Files (relludiag.exe must be able to write next to itself) "
                  + "or into C:\\ASDE (used by CLIP). The default is " + DefaultDir + ".", true);
