@@ -56,9 +56,9 @@ check "installed exe running: quiet run fails" running
 
 driver() {
     fresh driver; mkdir INF
-    echo "CatalogFile=other.cat" > INF/oem1.inf
+    printf 'Provider = jcae.cat\nCatalogFile=other.cat\n' > INF/oem1.inf
     run "$exe" /quiet /dir="$PWD/inst" && grep -q "No CLIP probe driver package found" inst/setup.log || return 1
-    printf '[Version]\r\nProvider = jcae.cat\r\nCatalogFile = "JCAE.CAT"\r\n' > INF/oem1.inf
+    printf '[Version]\r\nCatalogFile = "JCAE.CAT"\r\n' > INF/oem1.inf
     run "$exe" /quiet /dir="$PWD/inst" && grep -q "^Probe driver package found" inst/setup.log
 }
 check "driver check" driver
@@ -66,7 +66,7 @@ check "driver check" driver
 gui_install() {
     fresh gui
     run "$exe" /dir="$PWD/inst" & local pid=$!
-    box ' setup$' Return && box "$title" Return
+    box ' setup$' Return && box "$title" Return || kill $pid
     wait $pid && [ -e inst/relludiag.exe ] && ! grep -q ERROR inst/setup.log
 }
 check "GUI install" gui_install
@@ -74,7 +74,7 @@ check "GUI install" gui_install
 gui_bad_folder() {
     fresh badfolder
     run "$exe" /dir="$PWD/inst" & local pid=$!
-    box ' setup$' ctrl+a && xdotool key BackSpace Return && box "$title" Return
+    box ' setup$' ctrl+a && xdotool key BackSpace Return && box "$title" Return || kill $pid
     wait $pid; [ $? = 66 ] && [ ! -e inst ]
 }
 check "GUI install refuses an empty folder" gui_bad_folder
@@ -94,7 +94,7 @@ check "quiet uninstall" quiet_uninstall
 gui_uninstall_cancel() {
     fresh cancel; run "$exe" /quiet /dir="$PWD/inst" || return 1
     run inst/uninstall.exe /uninstall & local pid=$!
-    box "$title" Escape
+    box "$title" Escape || kill $pid
     wait $pid; [ $? = 66 ] && [ -e inst/relludiag.exe ] && [ -e inst/ecudb ] && [ -e "$(key)" ]
 }
 check "GUI uninstall cancelled" gui_uninstall_cancel
