@@ -86,6 +86,8 @@ quiet_uninstall() {
         [ ! -e "inst/$f" ] || { echo "left $f"; return 1; }; done
     [ ! -e "$(key)" ] && [ -e inst/relludiag.ini ] && [ -e inst/saved ] || return 1
     sleep 5; [ ! -e inst/uninstall.exe ] && [ -d inst ] || return 1
+    mkdir -p dl/data && touch dl/README.txt && cp "$exe" dl/   # a download folder, the key gone
+    run dl/setup.exe /uninstall /quiet; [ $? = 67 ] && [ -e dl/README.txt ] && [ -e dl/data ] || return 1
     run "$exe" /quiet /dir="$PWD/inst2" && rm inst2/relludiag.ini && run inst2/uninstall.exe /uninstall /quiet &&
     sleep 5 && [ ! -e inst2 ]
 }
