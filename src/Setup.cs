@@ -111,9 +111,10 @@ static class Setup
         if (!string.Equals(Path.GetFullPath(srcSelf), Path.GetFullPath(unst), StringComparison.OrdinalIgnoreCase))
             File.Copy(srcSelf, unst, true);
 
-        // relludiag must be able to create relludiag.ini and save\ next to itself,
-        // so Users may add files and folders here and modify what lies below the
-        // folder. Inheritance (OI)(CI)(IO) keeps new files writable. The program files
+        // relludiag must be able to write relludiag.ini and create save\ next to itself,
+        // so Users may add folders here and modify what lies below the folder. They may
+        // not add files, so no library can be placed beside the executables. Inheritance
+        // (OI)(CI)(IO) keeps new files in subfolders writable. The program files
         // themselves (exe, dll, vbs) get their own ACL: Users may read and run them.
         string dirArg = "\"" + targetDir.TrimEnd('\\') + "\"";
         string iout;
@@ -122,9 +123,9 @@ static class Setup
         // by files and subfolders. /C carries on past errors, and the exit code is only logged.
         int rc = Run("icacls.exe", dirArg + " /inheritance:r /grant:r *S-1-5-32-544:(OI)(CI)F *S-1-5-18:(OI)(CI)F *S-1-5-32-545:(OI)(CI)RX /C /Q", out iout);
         Log("icacls folder -> " + rc);
-        // WD,AD on the folder itself lets Users create files and subfolders. (IO)M applies Modify
+        // AD on the folder itself lets Users create subfolders, not files. (IO)M applies Modify
         // only to children, so Users cannot rename or delete the folder itself.
-        rc = Run("icacls.exe", dirArg + " /grant *S-1-5-32-545:(WD,AD) *S-1-5-32-545:(OI)(CI)(IO)M /C /Q", out iout);
+        rc = Run("icacls.exe", dirArg + " /grant *S-1-5-32-545:(AD) *S-1-5-32-545:(OI)(CI)(IO)M /C /Q", out iout);
         Log("icacls Users:Modify -> " + rc);
         // Only top-level files are matched. Files under ecudb or data keep the inherited rights.
         foreach (var pf in Directory.GetFiles(targetDir))
