@@ -102,7 +102,7 @@ static class Setup
         string vbs = Path.Combine(targetDir, "asde.vbs");
         // Written after extraction, so any asde.vbs from the payload is always replaced with one
         // pointing at this folder's exe.
-        File.WriteAllText(vbs, LauncherVbs(Path.Combine(targetDir, ExeName)), Encoding.ASCII);
+        File.WriteAllText(vbs, LauncherVbs(Path.Combine(targetDir, ExeName)), Encoding.Unicode);
 
         string srcSelf = Assembly.GetExecutingAssembly().Location;
         string unst = Path.Combine(targetDir, "uninstall.exe");

@@ -31,7 +31,7 @@ quiet_install() {
     fresh quiet; run "$exe" /quiet /dir="$PWD/inst" || return 1
     local f; for f in relludiag.exe README.txt relludiag.ini ecudb data uninstall.exe; do
         [ -e "inst/$f" ] || { echo "missing $f"; return 1; }; done
-    grep -qF "\"\"\"$PWD/inst/relludiag.exe\"\"\"" inst/asde.vbs &&
+    iconv -f UTF-16 -t UTF-8 inst/asde.vbs | grep -qF "\"\"\"$PWD/inst/relludiag.exe\"\"\"" &&
     [ "$(value InstallLocation)" = "type=\"string\">$PWD/inst/</value>" ] && value UninstallString | grep -q 'uninstall.exe&quot; /uninstall<' &&
     grep -q "^Extracted $(find "$root/stubs/payload" -type f | wc -l) files" inst/setup.log &&
     grep -q "No CLIP probe driver package found" inst/setup.log && ! grep -q ERROR inst/setup.log
