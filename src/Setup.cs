@@ -105,11 +105,11 @@ static class Setup
         File.WriteAllText(vbs, LauncherVbs(Path.Combine(targetDir, ExeName)), Encoding.Unicode);
 
         string srcSelf = Assembly.GetExecutingAssembly().Location;
-        string unst = Path.Combine(targetDir, "uninstall.exe");
+        string uninst = Path.Combine(targetDir, "uninstall.exe");
         // When setup runs as the installed uninstall.exe, copying onto itself would throw. Full
         // paths are compared case-insensitively to catch that.
-        if (!string.Equals(Path.GetFullPath(srcSelf), Path.GetFullPath(unst), StringComparison.OrdinalIgnoreCase))
-            File.Copy(srcSelf, unst, true);
+        if (!string.Equals(Path.GetFullPath(srcSelf), Path.GetFullPath(uninst), StringComparison.OrdinalIgnoreCase))
+            File.Copy(srcSelf, uninst, true);
 
         // relludiag must be able to write relludiag.ini and create save\ next to itself,
         // so Users may add folders here and modify what lies below the folder. They may
@@ -149,7 +149,7 @@ static class Setup
         if (desktop) Shortcut(desk, exe, targetDir);
         else if (File.Exists(desk)) File.Delete(desk);
 
-        RegisterUninstall(unst, exe);
+        RegisterUninstall(uninst, exe);
 
         // Informational only: a missing driver never fails the install.
         bool driver = DriverInstalled();
@@ -453,11 +453,11 @@ static class Setup
 
         // The folder and this uninstaller disappear only after uninstall.exe has
         // exited, so a cmd.exe outlives it for a bounded number of seconds.
-        string unst = Path.Combine(targetDir, "uninstall.exe");
+        string uninst = Path.Combine(targetDir, "uninstall.exe");
         // ping sends 4 echoes about a second apart, so cmd waits roughly 3 seconds for this
         // process to exit before deleting uninstall.exe. rmdir without /s removes the folder only
         // when it is empty, so a kept relludiag.ini or saved\ leaves the folder in place.
-        var psi = new ProcessStartInfo("cmd.exe", "/c ping 127.0.0.1 -n 4 > nul & del /f /q \"" + unst
+        var psi = new ProcessStartInfo("cmd.exe", "/c ping 127.0.0.1 -n 4 > nul & del /f /q \"" + uninst
                                      + "\" & rmdir \"" + targetDir.TrimEnd('\\') + "\"");
         psi.CreateNoWindow = true;
         psi.UseShellExecute = false;
