@@ -421,13 +421,15 @@ static class Setup
         // only when relludiag.exe is not beside it; with neither, nothing is removed.
         targetDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
         string hint = InstalledDir(); // a registry folder wins over a stray copy in temp
-        if (!string.IsNullOrEmpty(hint) && !File.Exists(Path.Combine(targetDir, ExeName)))
-            targetDir = hint.TrimEnd('\\') + "\\";
-        else if (!File.Exists(Path.Combine(targetDir, ExeName)))
+        if (!File.Exists(Path.Combine(targetDir, ExeName)))
         {
             // A download or temp folder is not an install: its files are left alone.
-            Show(Title + " is not installed in " + targetDir + ".", true);
-            return 1603;
+            if (string.IsNullOrEmpty(hint))
+            {
+                Show(Title + " is not installed in " + targetDir + ".", true);
+                return 1603;
+            }
+            targetDir = hint.TrimEnd('\\') + "\\";
         }
 
         Log(Title + " " + BuildInfo.Version + " uninstall  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + targetDir);
